@@ -78,10 +78,10 @@ namespace BEncode
 
       try
       {
-        var data = new byte[parStream.Length];
-        parStream.Read(data, 0, data.Length);
+        var data = new MemoryStream();
+        parStream.CopyTo(data);
 
-        return Decode(data);
+        return Decode(data.ToArray());
       }
       catch (Exception ex)
       {
