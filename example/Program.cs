@@ -24,12 +24,6 @@ namespace BEncode.Example
       try
       {
         Hashtable dictionary = BEncode.Decode(parArgs[0]);
-        if (dictionary == null)
-        {
-          Console.Error.WriteLine("The file does not hold a dictionary.");
-          return 1;
-        }
-
         if (parArgs.Length == 3)
         {
           dictionary[parArgs[1]] = parArgs[2];
