@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -202,7 +203,7 @@ namespace BEncode
 
       // The text between 'i' and 'e' is parsed as a long, so "i-42e" yields -42. Text that is not
       // a number, or is out of range, throws here.
-      return long.Parse(valStr.ToString());
+      return long.Parse(valStr.ToString(), CultureInfo.InvariantCulture);
     }
 
     private static ArrayList DecodeList(Stack<byte> parByteStack)
@@ -254,8 +255,10 @@ namespace BEncode
         encodedList.Add(EncodeDictionary);
 
         var t = (Hashtable)parObj;
-        // Keys are written in the Hashtable's enumeration order, not in insertion or sorted order.
+        // Keys are written sorted by their raw bytes, as bencode requires, so the output is the same
+        // whatever the Hashtable's enumeration order.
         var keys = new ArrayList(t.Keys);
+        keys.Sort(StringComparer.Ordinal);
         for (var i = 0; i < t.Count; i++)
         {
           encodedList.AddRange(Encode(keys[i]));
@@ -285,7 +288,7 @@ namespace BEncode
         encodedList.Add(EncodeInt);
 
         var v = (long)parObj;
-        string numeric = v.ToString();
+        string numeric = v.ToString(CultureInfo.InvariantCulture);
 
         encodedList.AddRange(numeric.Select(parNCh => (byte)parNCh));
 

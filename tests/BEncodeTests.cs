@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Text;
@@ -65,6 +66,8 @@ namespace BEncode.Tests
     [Fact]
     public void EncodeRoundTrips()
     {
+      // This culture's minus sign is not '-', which bencode needs.
+      CultureInfo.CurrentCulture = new CultureInfo("fa-IR");
       var table = new Hashtable
       {
         { "list", new ArrayList { 1L, "x" } },
@@ -79,7 +82,8 @@ namespace BEncode.Tests
       Assert.Equal(-5L, decoded["num"]);
       Assert.Equal("caf\u00e9", decoded["str"]);
       Assert.Equal("\u0000\u00c8", decoded["bin"]);
-      Assert.Equal("d3:numi-5ee", Encoding.Latin1.GetString(BEncode.Encode(new Hashtable { { "num", -5L } })));
+      var unsorted = new Hashtable { { "\u00e9", 5L }, { "zz", 4L }, { "z", 3L }, { "a", -2L }, { "B", 1L } };
+      Assert.Equal("d1:Bi1e1:ai-2e1:zi3e2:zzi4e1:\u00e9i5ee", Encoding.Latin1.GetString(BEncode.Encode(unsorted)));
     }
 
     [Fact]
