@@ -100,7 +100,7 @@ namespace BEncode
     /// <exception cref="FormatException">thrown when the array is corrupted</exception>
     public static Hashtable Decode(byte[] parData)
     {
-      if (parData == default(byte[]) || parData.Length == 0)
+      if (parData == null || parData.Length == 0)
       {
         throw new ArgumentNullException("parData", "Byte array can not be null or empty.");
       }
@@ -133,7 +133,6 @@ namespace BEncode
       RuntimeHelpers.EnsureSufficientExecutionStack();
 
       var ch = (char)parByteStack.Pop();
-      long lNum;
 
       switch (ch)
       {
@@ -148,7 +147,7 @@ namespace BEncode
 
         default:
           //We Assume it is a string if no other type matches.
-          if (long.TryParse(ch.ToString(), out lNum))
+          if (long.TryParse(ch.ToString(), out _))
           {
             return DecodeString(parByteStack, ch);
           }
@@ -162,11 +161,10 @@ namespace BEncode
     /// </summary>
     private static string DecodeString(Stack<byte> parByteStack, char parCh)
     {
-      long lNum;
       var lenStr = new StringBuilder();
 
       //Until we reach ':' we are parsing the string's length
-      for (; long.TryParse(parCh.ToString(), out lNum); parCh = (char)parByteStack.Pop())
+      for (; long.TryParse(parCh.ToString(), out _); parCh = (char)parByteStack.Pop())
       {
         lenStr.Append(parCh);
       }
@@ -328,7 +326,7 @@ namespace BEncode
 
     public static void EncodeToFile(object parObj, string parFile, bool parDoBackup)
     {
-      if (parObj == default(object))
+      if (parObj == null)
       {
         throw new ArgumentNullException("parObj", "Object to encode can not be null.");
       }
