@@ -230,9 +230,9 @@ namespace BEncode
         parByteStack.Push((byte)ch);
 
         // The string is supposed to be the key while the next object is supposed to be the val
-        object str = Decode(parByteStack);
+        object key = Decode(parByteStack);
         // A repeated key overwrites the earlier value, so the last occurrence wins.
-        dictionary[str] = Decode(parByteStack);
+        dictionary[key] = Decode(parByteStack);
       }
 
       return dictionary;
@@ -272,9 +272,9 @@ namespace BEncode
         encodedList.Add(EncodeList);
 
         var l = (ArrayList)parObj;
-        foreach (object t in l)
+        foreach (object item in l)
         {
-          encodedList.AddRange(Encode(t));
+          encodedList.AddRange(Encode(item));
         }
 
         encodedList.Add(EncodeEnd);
@@ -288,7 +288,7 @@ namespace BEncode
         var v = (long)parObj;
         string numeric = v.ToString(CultureInfo.InvariantCulture);
 
-        encodedList.AddRange(numeric.Select(parNCh => (byte)parNCh));
+        encodedList.AddRange(numeric.Select(parCh => (byte)parCh));
 
         encodedList.Add(EncodeEnd);
       }
@@ -299,7 +299,7 @@ namespace BEncode
         var b = (byte[])parObj;
         string len = b.LongLength.ToString();
 
-        encodedList.AddRange(len.Select(parNCh => (byte)parNCh));
+        encodedList.AddRange(len.Select(parCh => (byte)parCh));
 
         encodedList.Add(EncodeSep);
 
@@ -312,11 +312,11 @@ namespace BEncode
         // of the payload.
         string len = s.Length.ToString();
 
-        encodedList.AddRange(len.Select(parNCh => (byte)parNCh));
+        encodedList.AddRange(len.Select(parCh => (byte)parCh));
 
         encodedList.Add(EncodeSep);
 
-        encodedList.AddRange(s.Select(parBtC => (byte)parBtC));
+        encodedList.AddRange(s.Select(parCh => (byte)parCh));
       }
 
       // An object of any other type, including null or int, adds nothing, so an empty array is
